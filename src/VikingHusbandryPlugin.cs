@@ -61,8 +61,8 @@ namespace VikingHusbandry
         private void OnDestroy()
         {
             // Null-conditional covers an Awake that failed before the Harmony instance was
-            // created; UnpatchSelf removes only patches made under this mod's id.
-            _harmony?.UnpatchSelf();
+            // created; UnpatchAll with this mod's id removes only patches made under it.
+            _harmony?.UnpatchAll(_harmony.Id);
         }
     }
 }

@@ -36,6 +36,10 @@ namespace VikingHusbandry.Configuration
         public static ConfigEntry<float> ScentRadius { get; private set; }
         public static ConfigEntry<bool> AntiChuteHorizontalOnly { get; private set; }
         public static ConfigEntry<float> PaddockRadius { get; private set; }
+        public static ConfigEntry<bool> EnablePartnerStarInheritance { get; private set; }
+        public static ConfigEntry<bool> EnableFattening { get; private set; }
+        public static ConfigEntry<float> MaxFattenBonus { get; private set; }
+        public static ConfigEntry<float> FatteningHalfLife { get; private set; }
 
         public static void Init(ConfigFile config)
         {
@@ -81,6 +85,18 @@ namespace VikingHusbandry.Configuration
 
             PaddockRadius = Bind<float>(config, "4 - Troughs & Paddocks", "PaddockRadius", 20.0f,
                 "Horizontal radius (in meters) checked around troughs or breeding pairs for population capping.", 25);
+
+            EnablePartnerStarInheritance = Bind<bool>(config, "4 - Troughs & Paddocks", "EnablePartnerStarInheritance", true,
+                "Allow offspring to inherit the star level of either the mother or her best tamed partner nearby.", 20);
+
+            EnableFattening = Bind<bool>(config, "4 - Troughs & Paddocks", "EnableFattening", true,
+                "Enable fattening: livestock fed from troughs drop more resources when slaughtered.", 15);
+
+            MaxFattenBonus = Bind<float>(config, "4 - Troughs & Paddocks", "MaxFattenBonus", 0.5f,
+                "Largest extra drop yield a fully fattened creature can reach, as a fraction (0.5 = +50%).", 10);
+
+            FatteningHalfLife = Bind<float>(config, "4 - Troughs & Paddocks", "FatteningHalfLife", 10.0f,
+                "Number of trough feedings over which the fattening bonus grows toward its maximum.", 5);
         }
 
         /// <summary>

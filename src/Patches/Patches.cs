@@ -220,8 +220,7 @@ namespace VikingHusbandry.Patches
             // Targets the first Character.SetLevel call in GrowUpdate, where the adult is given
             // the young's level.
             CodeMatcher matcher = new CodeMatcher(instructions);
-            matcher.MatchForward(
-                false,
+            matcher.MatchStartForward(
                 new CodeMatch(OpCodes.Callvirt, AccessTools.Method(typeof(Character), "SetLevel"))
             );
 

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using BepInEx;
 using HarmonyLib;
-using Jotunn.Extensions;
 using UnityEngine;
 using VikingHusbandry.Configuration;
 using VikingHusbandry.Features;

@@ -1,4 +1,3 @@
-using VikingHusbandry.Utilities;
 using UnityEngine;
 
 namespace VikingHusbandry.Features.Rodeo;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using VikingHusbandry.Configuration;
-using Jotunn.Configs;
 
 namespace VikingHusbandry.Features.Trough
 {
