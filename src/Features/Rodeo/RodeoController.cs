@@ -446,8 +446,10 @@ public class RodeoController : MonoBehaviour
                         m_point = _player.transform.position,
                         m_dir = -_player.transform.forward
                     };
-                    _player.Damage(hit);
+                    // The message comes first: damage that kills the rider ends the rodeo again
+                    // through the death patch, which clears _player.
                     _player.Message(MessageHud.MessageType.Center, "Bucked off!");
+                    _player.Damage(hit);
                 }
                 else
                 {
