@@ -82,8 +82,6 @@ namespace BepInEx.Configuration
         public object DefaultValue { get; }
 
         public ConfigDescription Description { get; }
-
-        public abstract object BoxedValue { get; }
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
@@ -108,7 +106,5 @@ namespace BepInEx.Configuration
                 }
             }
         }
-
-        public override object BoxedValue => m_value;
     }
 }

@@ -27,7 +27,6 @@ public class Character : MonoBehaviour
     protected CapsuleCollider m_collider;
     protected bool m_dead;
     private float m_hitPoints;
-    private bool m_run;
     private int m_level = 1;
     private float m_staggerTimer;
 
@@ -96,9 +95,10 @@ public class Character : MonoBehaviour
 
     public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
 
-    public void SetRun(bool run) => m_run = run;
-
-    public bool IsRunning() => m_run;
+    /// <summary>Run and walk animations are not stood in; MoveTo's speed comes from its own argument.</summary>
+    public void SetRun(bool run)
+    {
+    }
 
     /// <summary>A stagger plays its animation and lasts one second.</summary>
     public void Stagger(Vector3 forceDirection)

@@ -31,10 +31,8 @@ namespace UnityEngine
     {
         public Material(Shader shader)
         {
-            this.shader = shader;
+            name = shader.name;
         }
-
-        public Shader shader { get; }
     }
 
     public class Shader : Object
@@ -158,8 +156,6 @@ namespace UnityEngine
     public enum KeyCode
     {
         None = 0,
-        Space = 32,
-        E = 101,
         RightAlt = 307,
         LeftAlt = 308
     }

@@ -32,7 +32,6 @@ namespace UnityEngine
         }
 
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
-        public static Vector3 one => new Vector3(1f, 1f, 1f);
         public static Vector3 up => new Vector3(0f, 1f, 0f);
         public static Vector3 down => new Vector3(0f, -1f, 0f);
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
@@ -155,8 +154,6 @@ namespace UnityEngine
     {
         public static float deltaTime { get; private set; }
 
-        public static float time { get; private set; }
-
         /// <summary>
         /// The host's call for one frame of the player loop: sets deltaTime, runs the pending
         /// Start calls, then Update on every live, enabled behaviour of an active object.
@@ -164,7 +161,6 @@ namespace UnityEngine
         public static void RunFrame(float deltaTime)
         {
             Time.deltaTime = deltaTime;
-            time += deltaTime;
             Lifecycle.RunFrame();
         }
     }
