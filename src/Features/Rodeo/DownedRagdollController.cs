@@ -17,7 +17,7 @@ public class DownedRagdollController : MonoBehaviour
     public void Setup(Character character)
     {
         this._character = character;
-        this._pelvis = Utils.FindChild(this.transform, "Pelvis");
+        this._pelvis = global::Utils.FindChild(this.transform, "Pelvis");
         this._bodies = this.GetComponentsInChildren<Rigidbody>();
     }
 
