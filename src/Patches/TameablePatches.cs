@@ -19,7 +19,7 @@ namespace VikingHusbandry.Patches
             }
             // Only raises m_commandable to true and never lowers it, so animals that are
             // commandable by default stay so.
-            if (ModConfig.AllowBoarCommands.Value && !__instance.m_commandable)
+            if (ModConfig.AllowBoarCommands.Value && !__instance.m_commandable && __instance.name.StartsWith("Boar"))
             {
                 __instance.m_commandable = true;
             }

@@ -25,7 +25,7 @@ namespace VikingHusbandry.Patches
                 return;
 
             // Check AllowBoarCommands
-            if (ModConfig.AllowBoarCommands.Value && !__instance.m_commandable)
+            if (ModConfig.AllowBoarCommands.Value && !__instance.m_commandable && __instance.name.StartsWith("Boar"))
             {
                 // This runs after vanilla Awake, so it overrides the prefab's setting. It is only
                 // written when the flag is currently off.

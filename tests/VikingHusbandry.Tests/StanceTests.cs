@@ -26,10 +26,10 @@ namespace VikingHusbandry.Tests
 
         private static HitData Hit() => new HitData { m_damage = new HitData.DamageTypes { m_blunt = 1f } };
 
-        /// <summary>A tamed wolf, used by Ragnar as often as given.</summary>
+        /// <summary>A tamed wolf, commandable as the game's wolves are, used by Ragnar as often as given.</summary>
         private static Character Wolf(World world, Player ragnar, int uses)
         {
-            Character wolf = world.Creature("Wolf(Clone)", Vector3.zero, true);
+            Character wolf = world.Creature("Wolf(Clone)", Vector3.zero, true, g => g.GetComponent<Tameable>().m_commandable = true);
             for (int i = 0; i < uses; i++)
             {
                 Assert.True(Use(wolf, ragnar));
@@ -152,30 +152,31 @@ namespace VikingHusbandry.Tests
         }
 
         /// <summary>
-        /// With a switch off the game's own Interact runs: it commands the wolf (made commandable
+        /// With a switch off the game's own Interact runs: it commands the boar (made commandable
         /// unless the mod is off) or pets it; no stance is stored, shown or enforced.
         /// </summary>
         [Theory]
-        [InlineData("ModEnabled", "Wolf [hud_tamelove]", false)]
-        [InlineData("EnableStances", "Wolf [hud_tameable_follow]", true)]
+        [InlineData("ModEnabled", "Boar [hud_tamelove]", false)]
+        [InlineData("EnableStances", "Boar [hud_tameable_follow]", true)]
         public void Switches_OffLeaveUseHoverAndTargetToTheGame(string entry, string message, bool commanded)
         {
             using (var world = new World())
             {
                 (entry == "ModEnabled" ? ModConfig.ModEnabled : ModConfig.EnableStances).Value = false;
                 Player ragnar = world.Player("Ragnar", Vector3.zero);
-                Character wolf = Wolf(world, ragnar, 1);
+                Character boar = world.Creature("Boar(Clone)", Vector3.zero, true);
+                Assert.True(Use(boar, ragnar));
 
                 Assert.Equal(message, world.LastMessage);
-                Assert.Equal(commanded ? ragnar.gameObject : null, AI(wolf).GetFollowTarget());
-                Assert.Equal(-1, Zdo(wolf).GetInt(s_stance, -1));
-                Assert.DoesNotContain("Following", wolf.GetComponent<Tameable>().GetHoverText());
+                Assert.Equal(commanded ? ragnar.gameObject : null, AI(boar).GetFollowTarget());
+                Assert.Equal(-1, Zdo(boar).GetInt(s_stance, -1));
+                Assert.DoesNotContain("Following", boar.GetComponent<Tameable>().GetHoverText());
 
-                Zdo(wolf).Set(s_stance, 1);
+                Zdo(boar).Set(s_stance, 1);
                 Character foe = world.Creature("Greyling(Clone)", new Vector3(0f, 0f, 10f), false);
-                AIHelper.SetTargetCreature(AI(wolf), foe);
+                AIHelper.SetTargetCreature(AI(boar), foe);
                 world.Frames(1, 0.5f);
-                Assert.Same(foe, AIHelper.GetTargetCreature(AI(wolf)));
+                Assert.Same(foe, AIHelper.GetTargetCreature(AI(boar)));
             }
         }
 
