@@ -6,7 +6,7 @@ using UnityEngine;
 namespace VikingHusbandry.Patches
 {
     // -------------------------------------------------------------------------
-    // Patch 0: Rodeo cleanup on death or removal
+    // Rodeo cleanup on death or removal
     // -------------------------------------------------------------------------
     [HarmonyPatch]
     public static class CharacterDeathPatches
@@ -38,7 +38,7 @@ namespace VikingHusbandry.Patches
     }
 
     // -------------------------------------------------------------------------
-    // Patch 1: Trough Registry (Container & Chest interactions)
+    // Trough Registry (Container & Chest interactions)
     // -------------------------------------------------------------------------
     [HarmonyPatch(typeof(Container))]
     public static class ContainerPatches
@@ -168,7 +168,7 @@ namespace VikingHusbandry.Patches
     }
 
     // -------------------------------------------------------------------------
-    // Patch 2: Drop Rate Fattening 
+    // Drop Rate Fattening
     // -------------------------------------------------------------------------
     [HarmonyPatch(typeof(CharacterDrop))]
     public static class CharacterDropPatches
@@ -208,7 +208,7 @@ namespace VikingHusbandry.Patches
     }
 
     // -------------------------------------------------------------------------
-    // Patch 3: Character Growup Stance Preservation
+    // Character Growup Stance Preservation
     // -------------------------------------------------------------------------
     [HarmonyPatch(typeof(Growup))]
     public static class GrowupPatches
@@ -300,7 +300,7 @@ namespace VikingHusbandry.Patches
     }
     
     // -------------------------------------------------------------------------
-    // Patch 4: Custom AI Helpers (Tethered Rodeo, Downed Knockout, Move Speed, Patrol Leash)
+    // Custom AI Helpers (Tethered Rodeo, Downed Knockout, Move Speed, Patrol Leash)
     // -------------------------------------------------------------------------
     [HarmonyPatch(typeof(MonsterAI))]
     public static class MonsterAIPatches
@@ -590,7 +590,7 @@ namespace VikingHusbandry.Patches
     }
     
     // -------------------------------------------------------------------------
-    // Patch 5: Breeding Diet & Remoteness Gates and Cross-Breed Inheritance
+    // Breeding Diet & Remoteness Gates and Cross-Breed Inheritance
     // -------------------------------------------------------------------------
     [HarmonyPatch(typeof(Procreation))]
     public static class ProcreationPatches

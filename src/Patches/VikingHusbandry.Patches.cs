@@ -11,7 +11,7 @@ using VikingHusbandry.Features.Trough;
 
 namespace VikingHusbandry.Patches
 {
-    // Patch 1: Enable commands for Boars and handle taming interactions
+    // Enable commands for Boars and handle taming interactions
     [HarmonyPatch(typeof(Tameable))]
     public static class TameablePatches
     {

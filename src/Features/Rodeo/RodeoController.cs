@@ -363,7 +363,7 @@ public class RodeoController : MonoBehaviour
         }
         else
         {
-            // Original mount rodeo mode behaviors
+            // Mount rodeo mode behaviors
             float stamDrain = Configuration.ModConfig.RodeoStaminaDrain.Value * dt;
             _player.UseStamina(stamDrain);
 
