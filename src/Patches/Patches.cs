@@ -659,9 +659,9 @@ namespace VikingHusbandry.Patches
 
             Vector3 pos = __instance.transform.position;
             float rangeSq = __instance.m_partnerCheckRange * __instance.m_partnerCheckRange;
-            // Despite its name, this keeps the highest level among tamed, living, same-name
-            // partners, with a floor of 1. For example, partners at 2 and 3 store 3.
-            int minStars = 1;
+            // The highest level among tamed, living, same-name partners, with a floor of 1. For
+            // example, partners at 2 and 3 store 3.
+            int bestPartnerLevel = 1;
 
             // Evaluate star levels of all eligible partners within range
             var allChars = Character.GetAllCharacters();
@@ -685,18 +685,18 @@ namespace VikingHusbandry.Patches
                 if (diff.sqrMagnitude <= rangeSq)
                 {
                     int level = c.GetLevel();
-                    if (level > minStars)
+                    if (level > bestPartnerLevel)
                     {
-                        minStars = level;
+                        bestPartnerLevel = level;
                     }
                 }
             }
 
             // When every partner is 1-star, nothing is written and any earlier stored value
             // remains.
-            if (minStars > 1)
+            if (bestPartnerLevel > 1)
             {
-                nview.GetZDO().Set(s_partnerLevelHash, minStars);
+                nview.GetZDO().Set(s_partnerLevelHash, bestPartnerLevel);
             }
         }
 

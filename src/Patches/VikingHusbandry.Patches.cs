@@ -86,7 +86,7 @@ namespace VikingHusbandry.Patches
                 return true; // Let vanilla Tameable.Interact() or other mods handle taming start
             }
 
-            // Tamed Animal: Right-click to cycle stance (Follow -> Stay -> Roam)
+            // Tamed Animal: Right-click to cycle stance (the four stances in turn)
             if (alt)
                 return true; // Let vanilla untame screen show
 

@@ -142,8 +142,8 @@ namespace VikingHusbandry.Features.Trough
                         {
                             // Level scaling doubles per level above 1. For example, level 3 gives
                             // ×4.
-                            int level = Mathf.Max(1, (int)Mathf.Pow(2f, character.GetLevel() - 1));
-                            amount *= level;
+                            int levelMultiplier = Mathf.Max(1, (int)Mathf.Pow(2f, character.GetLevel() - 1));
+                            amount *= levelMultiplier;
                         }
 
                         if (amount > 0)

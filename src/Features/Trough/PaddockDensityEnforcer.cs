@@ -81,18 +81,18 @@ namespace VikingHusbandry.Features.Trough
                 : range;
 
             // Count adults
-            int adultCount = GetNrOfInstancesHorizontal(myPrefab, position, effectiveRange, false);
+            int herdCount = GetNrOfInstancesHorizontal(myPrefab, position, effectiveRange, false);
 
             // Count offspring too
             if (offspringPrefab != null && offspringPrefab != myPrefab)
             {
                 // Skipped when the offspring prefab is the adult prefab, which would otherwise be
                 // counted twice.
-                adultCount += GetNrOfInstancesHorizontal(offspringPrefab, position, effectiveRange, false);
+                herdCount += GetNrOfInstancesHorizontal(offspringPrefab, position, effectiveRange, false);
             }
 
             // A maxCreatures of zero or less always reports overcrowded.
-            return adultCount >= maxCreatures;
+            return herdCount >= maxCreatures;
         }
     }
 }

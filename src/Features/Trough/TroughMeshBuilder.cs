@@ -44,11 +44,11 @@ namespace VikingHusbandry.Features.Trough
             float stringerThick = 0.07f;
             // Spans the outer faces of the front and back posts plus 0.02 overhang at each end:
             // 0.26*2 + 0.08 + 0.04 = 0.64.
-            float feedWidth = halfL * 2f + wallThick + 0.04f;
+            float stringerLength = halfL * 2f + wallThick + 0.04f;
             // Left
-            AddBox(verts, norms, uvs, tris, new Vector3(-halfW, stringerHeight * 0.5f, 0f), new Vector3(stringerThick, stringerHeight, feedWidth));
+            AddBox(verts, norms, uvs, tris, new Vector3(-halfW, stringerHeight * 0.5f, 0f), new Vector3(stringerThick, stringerHeight, stringerLength));
             // Right
-            AddBox(verts, norms, uvs, tris, new Vector3(halfW, stringerHeight * 0.5f, 0f), new Vector3(stringerThick, stringerHeight, feedWidth));
+            AddBox(verts, norms, uvs, tris, new Vector3(halfW, stringerHeight * 0.5f, 0f), new Vector3(stringerThick, stringerHeight, stringerLength));
 
             // --- Bottom Floor (Elevated to support feed mound) ---
             float floorHeight = 0.04f; // 4cm thickness
