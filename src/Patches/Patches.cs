@@ -595,10 +595,10 @@ namespace VikingHusbandry.Patches
     [HarmonyPatch(typeof(Procreation))]
     public static class ProcreationPatches
     {
-        private static readonly AccessTools.FieldRef<Procreation, ZNetView> _procreationNView = 
+        private static readonly AccessTools.FieldRef<Procreation, ZNetView> s_procreationNView = 
             AccessTools.FieldRefAccess<Procreation, ZNetView>("m_nview");
 
-        private static readonly AccessTools.FieldRef<Procreation, Character> _procreationChar = 
+        private static readonly AccessTools.FieldRef<Procreation, Character> s_procreationChar = 
             AccessTools.FieldRefAccess<Procreation, Character>("m_character");
 
         private static readonly int s_partnerLevelHash = "VH_PartnerLevel".GetStableHashCode();
@@ -645,13 +645,13 @@ namespace VikingHusbandry.Patches
                 return;
             }
 
-            ZNetView nview = _procreationNView.Invoke(__instance);
+            ZNetView nview = s_procreationNView.Invoke(__instance);
             if (nview == null || !nview.IsValid())
             {
                 return;
             }
 
-            Character character = _procreationChar.Invoke(__instance);
+            Character character = s_procreationChar.Invoke(__instance);
             if (character == null)
             {
                 return;
@@ -802,7 +802,7 @@ namespace VikingHusbandry.Patches
             // 1. Inherit star levels if partner cross-breed
             if (Configuration.ModConfig.EnablePartnerStarInheritance.Value)
             {
-                ZNetView nviewMother = _procreationNView.Invoke(mother);
+                ZNetView nviewMother = s_procreationNView.Invoke(mother);
                 if (nviewMother != null && nviewMother.IsValid())
                 {
                     int partnerStars = nviewMother.GetZDO().GetInt(s_partnerLevelHash);

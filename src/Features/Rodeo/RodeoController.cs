@@ -150,10 +150,10 @@ public class RodeoController : MonoBehaviour
                 _beastAI.Alert();
             }
 
-            GameObject haprefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("vfx_Harpooned") : null;
-            if (haprefab != null)
+            GameObject harpoonPrefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("vfx_Harpooned") : null;
+            if (harpoonPrefab != null)
             {
-                _lineObj = Object.Instantiate(haprefab, beast.transform.position, Quaternion.identity);
+                _lineObj = Object.Instantiate(harpoonPrefab, beast.transform.position, Quaternion.identity);
                 foreach (LineRenderer lr in _lineObj.GetComponentsInChildren<LineRenderer>())
                 {
                     if (lr != null)

@@ -55,21 +55,21 @@ namespace VikingHusbandry.Features.Trough
         public static bool IsTrough(Container container)
         {
             if (container == null) return false;
-            ZNetView nvs = container.GetComponent<ZNetView>();
-            if (nvs == null || !nvs.IsValid()) return false;
-            return nvs.GetZDO().GetInt(s_isTroughHash, 0) == 1;
+            ZNetView nview = container.GetComponent<ZNetView>();
+            if (nview == null || !nview.IsValid()) return false;
+            return nview.GetZDO().GetInt(s_isTroughHash, 0) == 1;
         }
 
         public static void ToggleTrough(Container container, Player player)
         {
             if (container == null) return;
-            ZNetView nvs = container.GetComponent<ZNetView>();
-            if (nvs == null || !nvs.IsValid()) return;
+            ZNetView nview = container.GetComponent<ZNetView>();
+            if (nview == null || !nview.IsValid()) return;
 
             // IsTrough treats an unset value as 0, so the first toggle always stores 1.
             int isTrough = IsTrough(container) ? 1 : 0;
             int newState = isTrough == 0 ? 1 : 0;
-            nvs.GetZDO().Set(s_isTroughHash, newState);
+            nview.GetZDO().Set(s_isTroughHash, newState);
 
             // Update visual state
             TroughVisualizer visualizer = TroughVisualizer.Get(container);
