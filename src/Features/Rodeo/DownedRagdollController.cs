@@ -23,7 +23,7 @@ public class DownedRagdollController : MonoBehaviour
 
     private void Update()
     {
-        if (this._character != null && (bool)this._character)
+        if (this._character != null && this._character)
         {
             // Falls back to the ragdoll root when Setup found no "Pelvis" child.
             Vector3 pos = this._pelvis != null ? this._pelvis.position : this.transform.position;

@@ -28,7 +28,7 @@ namespace VikingHusbandry.Features.Rodeo
         /// </summary>
         public static void CreateDownedRagdoll(Character character)
         {
-            if (character == null || !(bool)character) return;
+            if (character == null || !character) return;
 
             // Ensure the main visual model is active
             GameObject visual = character.GetVisual();
@@ -72,7 +72,7 @@ namespace VikingHusbandry.Features.Rodeo
 
             // The entry removal above runs even for a destroyed character, so dead characters do
             // not linger as dictionary keys.
-            if (!(bool)character) return;
+            if (!character) return;
 
             // Restore character visual, animations and visibility
             GameObject visual = character.GetVisual();

@@ -31,7 +31,7 @@ public static class DownedTamingManager
         if (s_charNViewRef != null)
         {
             ZNetView view = s_charNViewRef(character);
-            if (view != null && (bool)view)
+            if (view != null && view)
             {
                 return view;
             }

@@ -20,7 +20,7 @@ namespace VikingHusbandry.Features.Trough
         /// A stable hash keeps the same ZDO key across processes and sessions, unlike
         /// string.GetHashCode.
         /// </summary>
-        public static readonly int FeedCountHash = ("VH_FeedCount").GetStableHashCode();
+        public static readonly int FeedCountHash = "VH_FeedCount".GetStableHashCode();
 
         /// <summary>
         /// Record a feed at the trough. Adds 1 feed to the creature's count.

@@ -9,7 +9,7 @@ namespace VikingHusbandry.Features.Trough
         /// The trough flag lives on the container's ZDO under a stable hash, so it persists with
         /// the world and every peer reads the same key. 1 means trough; unset or 0 means chest.
         /// </summary>
-        private static readonly int s_isTroughHash = StringExtensionMethods.GetStableHashCode("VH_IsTrough");
+        private static readonly int s_isTroughHash = "VH_IsTrough".GetStableHashCode();
         private static readonly List<Container> s_activeTroughs = new List<Container>();
 
         /// <summary>

@@ -20,7 +20,7 @@ namespace VikingHusbandry.Features.Trough
 
         public static TroughVisualizer Get(Container container)
         {
-            if (container == null || !(bool)container) return null;
+            if (container == null || !container) return null;
             return container.GetComponent<TroughVisualizer>();
         }
 
@@ -30,7 +30,7 @@ namespace VikingHusbandry.Features.Trough
         /// </summary>
         public static TroughVisualizer EnsureAttached(Container container)
         {
-            if (container == null || !(bool)container) return null;
+            if (container == null || !container) return null;
             TroughVisualizer visualizer = container.GetComponent<TroughVisualizer>();
             if (visualizer == null)
             {
@@ -44,7 +44,7 @@ namespace VikingHusbandry.Features.Trough
             // Renderers are cached here, before any VH_ object exists, so the cache holds only the
             // chest's own renderers. It is used only as a material source.
             _container = GetComponent<Container>();
-            if (_container == null || !(bool)_container) return;
+            if (_container == null || !_container) return;
 
             CacheChestRenderers();
         }
@@ -56,7 +56,7 @@ namespace VikingHusbandry.Features.Trough
         /// </summary>
         private void Start()
         {
-            if (_container != null && (bool)_container && _container.GetInventory() != null)
+            if (_container != null && _container && _container.GetInventory() != null)
             {
                 _container.GetInventory().m_onChanged += OnInventoryChanged;
             }
@@ -71,7 +71,7 @@ namespace VikingHusbandry.Features.Trough
         /// </summary>
         private void OnDestroy()
         {
-            if (_container != null && (bool)_container && _container.GetInventory() != null)
+            if (_container != null && _container && _container.GetInventory() != null)
             {
                 _container.GetInventory().m_onChanged -= OnInventoryChanged;
             }
