@@ -266,15 +266,13 @@ public static class DownedTamingManager
         // 1 item is always eaten.
         int requiredPerFeed = Mathf.Max(1, Mathf.CeilToInt(remainingTime / fedDuration));
 
-        int availableStack = item.m_stack;
         // A smaller stack is eaten entirely, and time drops only by what was eaten.
-        int amountToEat = Mathf.Min(requiredPerFeed, availableStack);
+        int amountToEat = Mathf.Min(requiredPerFeed, item.m_stack);
 
         user.GetInventory().RemoveItem(item, amountToEat);
 
         // Example: 4 items × 300 s = 1200 s, which may overshoot the time remaining.
-        float timeToDecrease = amountToEat * fedDuration;
-        AIHelper.DecreaseRemainingTime(tameable, timeToDecrease);
+        AIHelper.DecreaseRemainingTime(tameable, amountToEat * fedDuration);
 
         // Visual soothing effect on manual feed
         if (tameable.m_sootheEffect != null)

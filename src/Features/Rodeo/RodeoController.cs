@@ -364,8 +364,7 @@ public class RodeoController : MonoBehaviour
         else
         {
             // Mount rodeo mode behaviors
-            float stamDrain = Configuration.ModConfig.RodeoStaminaDrain.Value * dt;
-            _player.UseStamina(stamDrain);
+            _player.UseStamina(Configuration.ModConfig.RodeoStaminaDrain.Value * dt);
 
             // Decays toward 0. It is set back to 24 on each thrash, every 2.2 s.
             _buckImpulse = Mathf.Lerp(_buckImpulse, 0f, dt * 5f);
@@ -464,8 +463,7 @@ public class RodeoController : MonoBehaviour
 
         if (_lineObj != null)
         {
-            LineRenderer[] lrs = _lineObj.GetComponentsInChildren<LineRenderer>(true);
-            foreach (LineRenderer lr in lrs)
+            foreach (LineRenderer lr in _lineObj.GetComponentsInChildren<LineRenderer>(true))
             {
                 if (lr != null)
                 {

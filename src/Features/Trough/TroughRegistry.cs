@@ -67,8 +67,7 @@ namespace VikingHusbandry.Features.Trough
             if (nview == null || !nview.IsValid()) return;
 
             // IsTrough treats an unset value as 0, so the first toggle always stores 1.
-            int isTrough = IsTrough(container) ? 1 : 0;
-            int newState = isTrough == 0 ? 1 : 0;
+            int newState = IsTrough(container) ? 0 : 1;
             nview.GetZDO().Set(s_isTroughHash, newState);
 
             // Update visual state

@@ -162,8 +162,7 @@ namespace VikingHusbandry.Features.Trough
         private void SetChestRenderersVisible(bool visible)
         {
             // Refresh list dynamically so any newly initialized renderers are covered
-            Renderer[] allRenderers = GetComponentsInChildren<Renderer>(true);
-            foreach (var r in allRenderers)
+            foreach (var r in GetComponentsInChildren<Renderer>(true))
             {
                 // A renderer is left alone only if it is under this transform and its own
                 // GameObject name starts with "VH_". The frame and mound objects depend on that
