@@ -215,7 +215,7 @@ namespace VikingHusbandry.Patches
     {
         [HarmonyPatch("GrowUpdate")]
         [HarmonyTranspiler]
-        public static System.Collections.Generic.IEnumerable<CodeInstruction> GrowUpdate_Transpiler(System.Collections.Generic.IEnumerable<CodeInstruction> instructions)
+        public static IEnumerable<CodeInstruction> GrowUpdate_Transpiler(IEnumerable<CodeInstruction> instructions)
         {
             // Targets the first Character.SetLevel call in GrowUpdate, where the adult is given
             // the young's level.
@@ -815,7 +815,7 @@ namespace VikingHusbandry.Patches
                             // at least m_minOffspringLevel. For example, parent 1 and partner 3
                             // with a minimum of 1 give 1 or 3.
                             int inheritedStars = UnityEngine.Random.value < 0.5f ? parentStars : partnerStars;
-                            inheritedStars = UnityEngine.Mathf.Max(mother.m_minOffspringLevel, inheritedStars);
+                            inheritedStars = Mathf.Max(mother.m_minOffspringLevel, inheritedStars);
                             offspring.SetLevel(inheritedStars);
                         }
                         // Zeroed after one birth, and also when another star system handles
